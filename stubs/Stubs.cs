@@ -71,7 +71,7 @@ namespace UnityEngine
 	{
 		private Dictionary<string, Object> assets;
 
-		public static AssetBundle LoadFromStream(Stream stream) => new AssetBundle { assets = new StreamReader(stream).ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).ToDictionary(assetName => assetName, assetName => (Object)null) };
+		public static AssetBundle LoadFromStream(Stream stream) => new AssetBundle { assets = new StreamReader(stream).ReadToEnd().Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).ToDictionary(assetName => assetName, assetName => (Object)null) };
 
 		public T LoadAsset<T>(string name) where T : Object, new() => assets.TryGetValue(name, out var asset) ? (T)(assets[name] = asset ?? new T { name = name }) : null;
 	}
