@@ -70,14 +70,14 @@ namespace WindieMod
 		{
 			var buggedMethod = typeof(SkinDef).GetMethod("Awake", BindingFlags.Instance | BindingFlags.NonPublic);
 
-			void nothing(System.Action<SkinDef> orig, SkinDef self) {
+			void DoNothing(System.Action<SkinDef> orig, SkinDef self) {
 			}
 
-			HookEndpointManager.Add(buggedMethod, new System.Action<System.Action<SkinDef>, SkinDef>(nothing));
+			HookEndpointManager.Add(buggedMethod, new System.Action<System.Action<SkinDef>, SkinDef>(DoNothing));
 
 			AddRailgunnerBodyWindieModSkinDefinitionSkin();
 
-			HookEndpointManager.Remove(buggedMethod, new System.Action<System.Action<SkinDef>, SkinDef>(nothing));
+			HookEndpointManager.Remove(buggedMethod, new System.Action<System.Action<SkinDef>, SkinDef>(DoNothing));
 		}
 
 		private class FieldException : System.Exception
